@@ -20,10 +20,9 @@ def encode(px):
     i = nearest(px, q0 * 2 + p0[:, None], q1 * 2 + p1[:, None], WEIGHTS)
     # The first pixel's index has no top bit: where it is set, the endpoints change places.
     s = i[:, :1] >= 8
-    q0, q1, p0, p1 = np.where(s, q1, q0), np.where(s, q0, q1), np.where(s[:, 0], p1, p0), np.where(s[:, 0], p0, p1)
-    i = np.where(s, 15 - i, i)
-    q = np.stack([q0, q1], 2).reshape(len(px), 8)
-    return pack([(np.full(len(px), 64), 7), (q, 7), (p0, 1), (p1, 1), (i[:, 0], 3), (i[:, 1:], 4)])
+    q, p = np.stack([q0, q1], 2), np.stack([p0, p1], 1)
+    q, p, i = np.where(s[..., None], q[..., ::-1], q), np.where(s, p[:, ::-1], p), np.where(s, 15 - i, i)
+    return pack([(np.full(len(px), 64), 7), (q, 7), (p, 1), (i[:, 0], 3), (i[:, 1:], 4)])
 
 
 if __name__ == "__main__":
