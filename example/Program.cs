@@ -19,7 +19,7 @@ var textures = args[1..].Select(arg =>
 {
     var parts = arg.Split(':');
     var size = parts[1].Split('x');
-    return new Texture2D(int.Parse(size[0]), int.Parse(size[1]), Enum.Parse<TextureFormat>(parts[2]), false) { name = parts[0] };
+    return new Texture2D(int.Parse(size[0]), int.Parse(size[1]), Enum.Parse<TextureFormat>(parts[2]), true) { name = parts[0] };
 }).ToList();
 
 new TextureSwapPlugin().Load();

@@ -214,7 +214,7 @@ public class TextureSwapBehaviour : MonoBehaviour
                 var fresh = new Texture2D(width, height, format, false);
                 fresh.LoadRawTextureData(data);
                 fresh.Apply(false, false);
-                Graphics.CopyTexture(fresh, tex);
+                Graphics.CopyTexture(fresh, 0, 0, tex, 0, 0);
                 _pending.Add(fresh);
                 TextureSwapPlugin.LogSource.LogInfo($"{tex.name}: 已写入 {format}");
             }

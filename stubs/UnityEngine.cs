@@ -23,12 +23,14 @@ public class MonoBehaviour : Object { }
 public class Texture2D : Object
 {
     private byte[]? _data;
+    internal readonly bool MipChain;
 
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
         this.width = width;
         this.height = height;
         format = textureFormat;
+        MipChain = mipChain;
     }
 
     public int width { get; }
@@ -42,7 +44,13 @@ public class Texture2D : Object
 
 public static class Graphics
 {
+    // Whole textures: Unity only logs mismatching mip counts and copies nothing.
     public static void CopyTexture(Texture2D src, Texture2D dst)
+    {
+        if (src.MipChain == dst.MipChain) CopyTexture(src, 0, 0, dst, 0, 0);
+    }
+
+    public static void CopyTexture(Texture2D src, int srcElement, int srcMip, Texture2D dst, int dstElement, int dstMip)
     {
         if (src.width != dst.width || src.height != dst.height || src.format != dst.format)
             throw new System.ArgumentException("CopyTexture: size or format differ");

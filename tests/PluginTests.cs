@@ -33,7 +33,7 @@ public class PluginTests : IDisposable
         new TextureSwapPlugin().Load();
     }
 
-    private static Texture2D Texture(string name, TextureFormat format) => new(4, 4, format, false) { name = name };
+    private static Texture2D Texture(string name, TextureFormat format) => new(4, 4, format, true) { name = name };
 
     private static void Run(float seconds)
     {
