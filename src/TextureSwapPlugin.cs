@@ -104,14 +104,14 @@ public class TextureSwapPlugin : BasePlugin
 
         // Roles in the table use their listed glow name; others fall back to the lowercase role
         // plus _bind_glow, e.g. "Lyra_UIcharacterillust" gives "lyra_bind_glow".
-        var gleamName = BindGlowNames.TryGetValue(roleName, out var bindOnly)
-            ? bindOnly
+        var glowName = BindGlowNames.TryGetValue(roleName, out var listedName)
+            ? listedName
             : roleName.ToLowerInvariant() + "_bind_glow";
         // A glow name the config lists earlier keeps its own entry; a later config line for the
         // same name overwrites this automatic blank.
-        if (Wanted.ContainsKey(gleamName)) return;
-        Wanted[gleamName] = new Replacement { Data = null, Format = TextureFormat.RGBA32 };
-        Log.LogInfo($"{gleamName}  <-  #blank（随 {illustName} 自动置空）");
+        if (Wanted.ContainsKey(glowName)) return;
+        Wanted[glowName] = new Replacement { Data = null, Format = TextureFormat.RGBA32 };
+        Log.LogInfo($"{glowName}  <-  #blank（随 {illustName} 自动置空）");
     }
 }
 
