@@ -124,7 +124,7 @@ internal sealed class Replacement
 public class TextureSwapBehaviour : MonoBehaviour
 {
     internal Dictionary<string, Replacement>? Wanted;
-    private float _next;
+    private float _elapsed;
     private const float Interval = 1f;
 
     private readonly HashSet<nint> _done = new();
@@ -144,9 +144,9 @@ public class TextureSwapBehaviour : MonoBehaviour
 
         // Unscaled time keeps the one-second scan running even when the game's time scale is
         // paused or slowed.
-        _next += Time.unscaledDeltaTime;
-        if (_next < Interval) return;
-        _next = 0f;
+        _elapsed += Time.unscaledDeltaTime;
+        if (_elapsed < Interval) return;
+        _elapsed = 0f;
 
         // The full scan is repeated every second so textures loaded later, such as on scene
         // change, are still caught.
