@@ -154,7 +154,7 @@ public class TextureSwapBehaviour : MonoBehaviour
         {
             var tex = obj.TryCast<Texture2D>();
             if (tex == null) continue;
-            if (!Wanted!.TryGetValue(tex.name, out var rep)) continue;
+            if (!Wanted.TryGetValue(tex.name, out var rep)) continue;
             // Keyed by native pointer so each texture instance is written once per session; a
             // texture that fails a check is also marked and never retried.
             if (!_done.Add(tex.Pointer)) continue;
